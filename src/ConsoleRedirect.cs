@@ -79,12 +79,7 @@ namespace PelvoDex
 
         private string GetInstallerDir()
         {
-            string dirPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-
-            if (dirPath.StartsWith("file:\\"))
-            {
-                dirPath = dirPath.Substring(6);
-            }
+            string dirPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             if (dirPath.EndsWith("\\") == false)
             {

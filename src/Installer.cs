@@ -1020,6 +1020,7 @@ namespace PelvoDex
             // Skips the backup folder and anything whose path starts with "UserData". The
             // extension test is case-insensitive.
             var foundFileList = Directory.EnumerateFiles(installPath, "*", SearchOption.AllDirectories)
+                .Select(file => installPath + file.Substring(installPath.Length).TrimStart('/', '\\').Replace("/", "\\")) // installPath + backslash relative form
                 .Where(file => !file.StartsWith(absPendingDeleteFolder)) // exclude PendingDelete files
                 .Where(file => !file.StartsWith(absUserDataFolderStart)) // exclude UserData files
                 .Where(file => extArr.Any(ex => file.ToLower().EndsWith(ex))) // only specific file extensions                

@@ -27,9 +27,6 @@ namespace PelvoDex.SysConfig
                 // Throws on a malformed siteAddress before any IIS change is made.
                 var directoryEntryPath = GetDirectoryEntryPath(siteAddress, vDir);
 
-                while (appDir.StartsWith("/") || appDir.StartsWith("\\"))
-                    appDir = appDir.Substring(1);
-
                 // Trailing slashes, backslashes and quotes are removed so the one backslash
                 // appended when the path is written is the only one, e.g. C:\Jallelix\ becomes C:\Jallelix
                 // and is written as C:\Jallelix\. Leading quotes are kept.
@@ -900,12 +897,12 @@ namespace PelvoDex.SysConfig
         }
 
         /// <summary>
-        /// An empty machine name opens the local machine's hive. Returns null if the key or value
+        /// Opens the local machine's hive in its 64-bit view. Returns null if the key or value
         /// is missing.
         /// </summary>
         public static object GetRegistryValue(RegistryHive hive, string key, string valueName)
         {
-            using (RegistryKey localMachineX64View = RegistryKey.OpenRemoteBaseKey(hive, String.Empty))
+            using (RegistryKey localMachineX64View = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
             {
                 if (localMachineX64View != null)
                 {

@@ -14,8 +14,8 @@ namespace PelvoDex.SysConfig
             try
             {
                 string aspNetRootVer = null;
-                // An empty machine name opens the local machine's hive.
-                using (RegistryKey key = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, string.Empty))
+                // Opens the local machine's hive in its 64-bit view.
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     if (key != null)
                     {

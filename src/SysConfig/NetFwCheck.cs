@@ -122,9 +122,9 @@ namespace PelvoDex.SysConfig
 		/// <returns>null if the registry key or value doesn't exist. Normally result could be boxed as string, int, binary[] object.</returns>
 		private object GetRegistryValue(RegistryHive hive, string key, string valueName)
 		{
-			// An empty machine name opens the local machine's hive through the remote API; the
-			// using blocks dispose both keys.
-			using (RegistryKey baseKey = RegistryKey.OpenRemoteBaseKey(hive, string.Empty))
+			// Opens the local machine's hive in its 64-bit view; the using blocks dispose both
+			// keys.
+			using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
 			{
 				if (baseKey != null)
 				{

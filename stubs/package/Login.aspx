@@ -1,0 +1,5 @@
+<%@ Page Language="C#" %>
+<html>
+<head><title>JALLELIX</title></head>
+<body>Login</body>
+</html>

@@ -1,0 +1,15 @@
+<%@ WebHandler Language="C#" Class="WsComplete" %>
+
+public class WsComplete : System.Web.IHttpHandler
+{
+    public void ProcessRequest(System.Web.HttpContext context)
+    {
+        context.Response.ContentType = "text/plain";
+        context.Response.Write("OK");
+    }
+
+    public bool IsReusable
+    {
+        get { return true; }
+    }
+}
