@@ -229,8 +229,8 @@ namespace PelvoDex
 
         public bool IsNewerThan(InstallerVersion installerVersion)
         {
-            int installerVersion_int = installerVersion.major * 100 * 10000 + installerVersion.minor * 10000 + installerVersion.build;
-            int thisversion_int = this.major * 100 * 10000 + this.minor * 10000 + this.build;
+            int installerVersion_int = installerVersion.major * 100 * 100000 + installerVersion.minor * 100000 + installerVersion.build;
+            int thisversion_int = this.major * 100 * 100000 + this.minor * 100000 + this.build;
 
             return thisversion_int > installerVersion_int;
         }
