@@ -108,13 +108,19 @@ namespace PelvoDex.Tests
             store.Save(StorePath);
         }
 
-        public void SetStoreValue(string keyPath, string name, string value)
+        /// <summary>
+        /// Sets the string values of a property; none removes it.
+        /// </summary>
+        public void SetStoreValue(string keyPath, string name, params string[] values)
         {
             EditStore(store =>
             {
                 XElement key = Key(store, keyPath);
                 key.Elements("Property").Where(p => string.Equals((string)p.Attribute("Name"), name, StringComparison.OrdinalIgnoreCase)).Remove();
-                key.Add(new XElement("Property", new XAttribute("Name", name), new XElement("Value", value)));
+                if (values.Length > 0)
+                {
+                    key.Add(new XElement("Property", new XAttribute("Name", name), values.Select(v => new XElement("Value", v))));
+                }
             });
         }
 
