@@ -44,7 +44,7 @@ namespace Microsoft.Web.Administration
 
     public class ConfigurationElement
     {
-        private readonly MetabaseStore store;
+        internal readonly MetabaseStore store;
         internal readonly MetabaseKey key;
 
         internal ConfigurationElement(MetabaseStore store, MetabaseKey key)
@@ -92,6 +92,9 @@ namespace Microsoft.Web.Administration
         }
     }
 
+    /// <summary>
+    /// Also stands for its PeriodicRestart: the pool's PeriodicRestartTime and PeriodicRestartSchedule.
+    /// </summary>
     public class ApplicationPoolRecycling
     {
         private readonly MetabaseKey key;
@@ -101,19 +104,9 @@ namespace Microsoft.Web.Administration
             this.key = key;
         }
 
-        public RecyclingPeriodicRestart PeriodicRestart
+        public ApplicationPoolRecycling PeriodicRestart
         {
-            get { return new RecyclingPeriodicRestart(key); }
-        }
-    }
-
-    public class RecyclingPeriodicRestart
-    {
-        private readonly MetabaseKey key;
-
-        internal RecyclingPeriodicRestart(MetabaseKey key)
-        {
-            this.key = key;
+            get { return this; }
         }
 
         public TimeSpan Time
@@ -169,15 +162,10 @@ namespace Microsoft.Web.Administration
         }
     }
 
-    public class Site
+    public class Site : ConfigurationElement
     {
-        private readonly MetabaseStore store;
-        private readonly MetabaseKey key;
-
-        internal Site(MetabaseStore store, MetabaseKey key)
+        internal Site(MetabaseStore store, MetabaseKey key) : base(store, key)
         {
-            this.store = store;
-            this.key = key;
         }
 
         public IEnumerable<Application> Applications
