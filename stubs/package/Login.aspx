@@ -1,4 +1,5 @@
 <%@ Page Language="C#" %>
+<%-- Placeholder of the web application's login page. --%>
 <html>
 <head><title>JALLELIX</title></head>
 <body>Login</body>

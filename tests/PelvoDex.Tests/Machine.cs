@@ -14,8 +14,21 @@ namespace PelvoDex.Tests
     {
         public const string InstallProperties = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products\E136A2EFAD04A6B4AB3D473E0DD174E1\InstallProperties";
 
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "pelvodex-" + Guid.NewGuid().ToString("N"));
+        /// <summary>
+        /// Every test's folders lie here; those of an earlier run are removed first.
+        /// </summary>
+        public static readonly string TestsRoot = Path.Combine(Path.GetTempPath(), "pelvodex-tests-" + Environment.UserName);
+
+        public readonly string Root = Path.Combine(TestsRoot, Guid.NewGuid().ToString("N"));
         public string StdErr;
+
+        static Machine()
+        {
+            if (Directory.Exists(TestsRoot))
+            {
+                Directory.Delete(TestsRoot, true);
+            }
+        }
 
         public Machine()
         {

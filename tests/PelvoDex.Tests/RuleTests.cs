@@ -203,7 +203,7 @@ namespace PelvoDex.Tests
 
         private static string NewFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "pelvodex-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Machine.TestsRoot, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }

@@ -1,5 +1,6 @@
 <%@ WebHandler Language="C#" Class="WsComplete" %>
 
+// Placeholder: answers OK once the installed application runs.
 public class WsComplete : System.Web.IHttpHandler
 {
     public void ProcessRequest(System.Web.HttpContext context)
