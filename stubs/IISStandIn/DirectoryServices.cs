@@ -23,11 +23,7 @@ namespace System.DirectoryServices
             // "IIS://localhost/W3SVC/1/ROOT" names the key "W3SVC/1/ROOT".
             string rest = adsPath.Substring(adsPath.IndexOf("://", StringComparison.Ordinal) + 3);
             path = MetabaseStore.NormalizePath(rest.Substring(rest.IndexOf('/') + 1));
-            MetabaseKey stored = MetabaseStore.Open().Find(path);
-            if (stored != null)
-            {
-                key = new MetabaseKey { Path = stored.Path, SchemaClass = stored.SchemaClass, Properties = stored.Properties };
-            }
+            key = MetabaseStore.Open().Find(path);
         }
 
         private DirectoryEntry(string parentAdsPath, string name, string schemaClassName) : this(parentAdsPath + "/" + name)
