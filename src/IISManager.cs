@@ -63,7 +63,6 @@ namespace PelvoDex
                 }
 
                 vDir.Properties["Path"].Value = dirPath;
-                vDir.Properties["AppFriendlyName"].Value = vDirName;
                 vDir.CommitChanges();
 
                 AssignVDirToAppPool(vDir, appPoolName);

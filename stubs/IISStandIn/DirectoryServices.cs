@@ -26,8 +26,9 @@ namespace System.DirectoryServices
             key = MetabaseStore.Open().Find(path);
         }
 
-        private DirectoryEntry(string parentAdsPath, string name, string schemaClassName) : this(parentAdsPath + "/" + name)
+        private DirectoryEntry(string parentPath, string name, string schemaClassName)
         {
+            path = parentPath + "/" + name;
             key = new MetabaseKey { Path = path, SchemaClass = schemaClassName };
         }
 
@@ -114,14 +115,9 @@ namespace System.DirectoryServices
             changed.Clear();
         }
 
-        internal MetabaseKey FindChild(string name)
-        {
-            return MetabaseStore.Open().Children(MetabasePath).FirstOrDefault(k => string.Equals(k.Name, name, StringComparison.OrdinalIgnoreCase));
-        }
-
         internal DirectoryEntry AddChild(string name, string schemaClassName)
         {
-            return new DirectoryEntry("IIS://localhost/" + Key.Path, name, schemaClassName);
+            return new DirectoryEntry(Key.Path, name, schemaClassName);
         }
 
         public void Dispose()
@@ -145,7 +141,7 @@ namespace System.DirectoryServices
 
         public DirectoryEntry Find(string name, string schemaClassName)
         {
-            MetabaseKey child = parent.FindChild(name);
+            MetabaseKey child = MetabaseStore.Open().Find(parent.MetabasePath + "/" + name);
             if (child == null || (schemaClassName != null && !string.Equals(child.SchemaClass, schemaClassName, StringComparison.OrdinalIgnoreCase)))
             {
                 throw new COMException(string.Format("The system cannot find the path specified: {0}/{1}", parent.MetabasePath, name));
