@@ -247,7 +247,7 @@ namespace PelvoDex.Tests
             {
                 pipe.Write(new byte[65536], 0, 65536);
                 pipe.Flush();
-                ProcessStartInfo info = m.StartInfo("script", string.Format("-qec \"mono {0} 2>{1}\" /dev/null", m.CommandLine("/site:Default Web Site", "/dir:" + m.Dir), stderr));
+                ProcessStartInfo info = m.StartInfo("script", string.Format("-qec \"exec mono {0} 2>{1}\" /dev/null", m.CommandLine("/site:Default Web Site", "/dir:" + m.Dir), stderr));
                 info.RedirectStandardInput = true;
                 using (Process script = Process.Start(info))
                 {
