@@ -26,10 +26,10 @@ namespace System.DirectoryServices
             key = MetabaseStore.Open().Find(path);
         }
 
-        private DirectoryEntry(string parentPath, string name, string schemaClassName)
+        internal DirectoryEntry(MetabaseKey key)
         {
-            path = parentPath + "/" + name;
-            key = new MetabaseKey { Path = path, SchemaClass = schemaClassName };
+            path = key.Path;
+            this.key = key;
         }
 
         private MetabaseKey Key
@@ -117,7 +117,7 @@ namespace System.DirectoryServices
 
         internal DirectoryEntry AddChild(string name, string schemaClassName)
         {
-            return new DirectoryEntry(Key.Path, name, schemaClassName);
+            return new DirectoryEntry(new MetabaseKey { Path = Key.Path + "/" + name, SchemaClass = schemaClassName });
         }
 
         public void Dispose()
@@ -146,12 +146,12 @@ namespace System.DirectoryServices
             {
                 throw new COMException(string.Format("The system cannot find the path specified: {0}/{1}", parent.MetabasePath, name));
             }
-            return new DirectoryEntry("IIS://localhost/" + child.Path);
+            return new DirectoryEntry(child);
         }
 
         public IEnumerator GetEnumerator()
         {
-            return MetabaseStore.Open().Children(parent.MetabasePath).Select(k => new DirectoryEntry("IIS://localhost/" + k.Path)).GetEnumerator();
+            return MetabaseStore.Open().Children(parent.MetabasePath).Select(k => new DirectoryEntry(k)).GetEnumerator();
         }
     }
 
