@@ -291,7 +291,7 @@ namespace PelvoDex.Tests
 
             Assert.Contains(message, m.Log);
             Assert.False(File.Exists(m.In("Login.aspx")));
-            Assert.Null(m.Key(XDocument.Load(Path.Combine(m.Windir, "System32", "inetsrv", "MetaBase.xml")), Pool));
+            Assert.Null(m.Key(XDocument.Load(m.StorePath), Pool));
         }
     }
 }

@@ -73,6 +73,9 @@ namespace PelvoDex.Tests
             return info;
         }
 
+        /// <summary>
+        /// The exe and its arguments in single quotes, as sh and mono's Process.Start both read them.
+        /// </summary>
         public string CommandLine(params string[] args)
         {
             return string.Join(" ", new[] { Exe }.Concat(args).Select(a => "'" + a + "'"));
@@ -80,7 +83,7 @@ namespace PelvoDex.Tests
 
         public int Run(params string[] args)
         {
-            using (Process process = Process.Start(StartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a + "\"")))))
+            using (Process process = Process.Start(StartInfo("mono", CommandLine(args))))
             {
                 process.StandardOutput.ReadToEndAsync();
                 StdErr = process.StandardError.ReadToEnd();
@@ -95,7 +98,7 @@ namespace PelvoDex.Tests
         }
 
         // The IIS stand-in's store.
-        private string StorePath { get { return Path.Combine(Windir, "System32", "inetsrv", "MetaBase.xml"); } }
+        public string StorePath { get { return Path.Combine(Windir, "System32", "inetsrv", "MetaBase.xml"); } }
 
         public XElement Key(XDocument store, string path)
         {

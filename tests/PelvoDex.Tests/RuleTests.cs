@@ -34,7 +34,7 @@ namespace PelvoDex.Tests
         public RuleTests(InProcessMachine fixture)
         {
             m = fixture.machine;
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "windows", "System32", "inetsrv", "MetaBase.xml"), Path.Combine(m.Windir, "System32", "inetsrv", "MetaBase.xml"), true);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "windows", "System32", "inetsrv", "MetaBase.xml"), m.StorePath, true);
         }
 
         private static void Set(string key, string name, object value)
