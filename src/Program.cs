@@ -74,11 +74,13 @@ namespace PelvoDex
                 installConfig = InstallConfig.ReadFromFile(installedJallelixInfo.jallelixFolderPath) ?? InstallConfig.ReadFromMSIInstall(installedJallelixInfo.jallelixFolderPath);
                 if (installConfig == null)
                 {
-                    Console.WriteLine("The settings of the installed JALLELIX in \"{0}\" cannot be read.", installedJallelixInfo.jallelixFolderPath);
-                    return false;
+                    // Uninstall leaves the registry entry behind, so this is installed afresh.
+                    Console.WriteLine("The settings of the installed JALLELIX in \"{0}\" cannot be read, so a fresh install follows.", installedJallelixInfo.jallelixFolderPath);
+                    jallelixExists = false;
                 }
             }
-            else
+
+            if (!jallelixExists)
             {
                 installConfig = new InstallConfig();
                 installConfig.siteName = GetArg(args, "site") ?? installConfig.siteName;

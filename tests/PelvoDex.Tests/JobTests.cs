@@ -199,6 +199,19 @@ namespace PelvoDex.Tests
         }
 
         [Fact]
+        public void InstallAgain_AfterUninstall_IsAFreshInstall()
+        {
+            Machine m = new Machine();
+            Assert.Equal(0, m.Install());
+            Assert.Equal(0, m.Run("/uninstall"));
+
+            Assert.Equal(0, m.Install());
+
+            Assert.True(File.Exists(m.In("Login.aspx")) && File.Exists(m.In("installConfig.xml")));
+            Assert.Contains("Installation completed successfully.", m.Log);
+        }
+
+        [Fact]
         public void Uninstall_WithNothingInstalled_FailsWithTheLogBesideTheExe()
         {
             Machine m = new Machine();
