@@ -92,7 +92,7 @@ namespace PelvoDex
             return Uninstall(jallelixFolderPath, installedJallelixInfo.jallelixVersion);
         }
 
-        private WebSiteInfo GetWebSiteInfo(string siteName)
+        internal static WebSiteInfo GetWebSiteInfo(string siteName)
         {
             // Returns null when no site has this name. SingleOrDefault throws if two sites share
             // the name.

@@ -104,7 +104,7 @@ namespace PelvoDex
                 // A silent run has already called the site inside the Installer.
                 try
                 {
-                    WebSiteInfo site = IISManager.GetWebSiteList().Where(wi => wi.name == installConfig.siteName).SingleOrDefault();
+                    WebSiteInfo site = Installer.GetWebSiteInfo(installConfig.siteName);
                     Installer.CreateShortcut(installConfig.dirPath, new CallWSComplete(site.metabasePath, installConfig.vDirName).urlLogin);
                 }
                 catch (Exception ex)

@@ -33,9 +33,10 @@ namespace PelvoDex.Tests
         public Machine()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            foreach (string file in Directory.GetFiles(Path.Combine(baseDir, "windows"), "*", SearchOption.AllDirectories))
+            string seed = Path.Combine(baseDir, "windows");
+            foreach (string file in Directory.GetFiles(seed, "*", SearchOption.AllDirectories))
             {
-                string target = Windir + file.Substring(Path.Combine(baseDir, "windows").Length);
+                string target = Windir + file.Substring(seed.Length);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
