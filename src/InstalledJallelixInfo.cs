@@ -146,13 +146,14 @@ namespace PelvoDex
             int updBuildNum = int.Parse(AddLeadingZeros(this.build, 4).Substring(0, 2));
             string displayName = string.Format("JALLELIX (build {0}.{1}.{2}.{3})", major1, major2, minor, updBuildNum);
 
-            RegistryKey regS = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\E136A2EFAD04A6B4AB3D473E0DD174E1\\InstallProperties");
-
-            // Update DisplayVersion with our installer's build version
-            regS.SetValue("DisplayVersion", displayVersion);
-            regS.SetValue("DisplayName", displayName);
-            regS.SetValue("Contact", "JALLELIX Software");
-            regS.SetValue("ProductDirectory", jallelixFolderPath);
+            using (RegistryKey regS = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\E136A2EFAD04A6B4AB3D473E0DD174E1\\InstallProperties"))
+            {
+                // Update DisplayVersion with our installer's build version
+                regS.SetValue("DisplayVersion", displayVersion);
+                regS.SetValue("DisplayName", displayName);
+                regS.SetValue("Contact", "JALLELIX Software");
+                regS.SetValue("ProductDirectory", jallelixFolderPath);
+            }
         }
 
         public void UpdateRegistry(JallelixVersion jallelixVersion)
@@ -178,8 +179,10 @@ namespace PelvoDex
             // Remove the old uninstall entry, if present
             try
             {
-                RegistryKey regU = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true);
-                regU.DeleteSubKey("{FE2A631E-40DA-4B6A-BAD3-74E3D01D471E}");
+                using (RegistryKey regU = Registry.LocalMachine.OpenSubKey("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall", true))
+                {
+                    regU.DeleteSubKey("{FE2A631E-40DA-4B6A-BAD3-74E3D01D471E}");
+                }
             }
             catch (Exception) { }
         }

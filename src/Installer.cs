@@ -349,14 +349,15 @@ namespace PelvoDex
             // paths survive.
             File.WriteAllText(filePath, vbs, Encoding.Unicode);
 
-            Process process = new Process
+            using (Process process = new Process
             {
                 StartInfo = { FileName = filePath }
-            };
-
-            process.Start();
-            // Waits at most five seconds, then deletes the script either way.
-            process.WaitForExit(5000);
+            })
+            {
+                process.Start();
+                // Waits at most five seconds, then deletes the script either way.
+                process.WaitForExit(5000);
+            }
 
             File.Delete(filePath);
         }
@@ -1115,6 +1116,7 @@ namespace PelvoDex
         {
             // Rebuilt from startDateTime, so it matches the subfolder the moves used.
             string pendingDeleteSubDirPath = installPath + pendingDeleteDirName + "\\" + DateTimeToFolderName(this.startDateTime) + "\\";
+            bool restoredAll = true;
 
             if (relMovedFileList != null)
             {
@@ -1143,6 +1145,7 @@ namespace PelvoDex
                     }
                     catch
                     {
+                        restoredAll = false;
                     }
 
                     Program.SetProgress(Program.EStage.rollback_0_49, relMovedFileList.IndexOf(relMovedFile), relMovedFileList.Count);
@@ -1176,12 +1179,17 @@ namespace PelvoDex
                     }
                     catch
                     {
+                        restoredAll = false;
                     }
                 }
             }
 
-            // Removes this run's backup subfolder once its contents have been moved back.
-            TryRemovePendingDelete(installPath, this.startDateTime);
+            // Removes this run's backup subfolder only when all its contents have been moved back,
+            // so an original that could not be restored stays in it.
+            if (restoredAll)
+            {
+                TryRemovePendingDelete(installPath, this.startDateTime);
+            }
         }
 
         public void Dispose()

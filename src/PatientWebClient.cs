@@ -132,10 +132,12 @@ namespace PelvoDex
 
             try
             {
-                PatientWebClient wc = new PatientWebClient();
-                byte[] buffer = wc.DownloadData(url);
+                using (PatientWebClient wc = new PatientWebClient())
+                {
+                    byte[] buffer = wc.DownloadData(url);
 
-                return Encoding.UTF8.GetString(buffer);
+                    return Encoding.UTF8.GetString(buffer);
+                }
             }
             catch (Exception ex)
             {
@@ -210,12 +212,13 @@ namespace PelvoDex
             w.Timeout = 300 * 1000; // 300 seconds = 5 minutes
 
             // The site being set up is reached through its local IIS bindings, whose certificate
-            // usually does not name "localhost"; this applies to this client's requests only.
+            // usually does not name "localhost": any certificate is accepted from the loopback
+            // host, while a named host's must be valid. This applies to this client's requests only.
             HttpWebRequest hw = w as HttpWebRequest;
             if (hw != null)
             {
                 hw.ServerCertificateValidationCallback = delegate(object s, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
-                { return true; };
+                { return sslPolicyErrors == SslPolicyErrors.None || uri.IsLoopback; };
             }
             return w;
         }

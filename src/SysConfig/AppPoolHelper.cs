@@ -559,7 +559,9 @@ namespace PelvoDex.SysConfig
 
             if (scriptMaps != null)
             {
-                object[] scriptMapsValue = scriptMaps.Value as object[];
+                // Value is null when empty and the entry itself when single, so the entries are
+                // read from the collection.
+                object[] scriptMapsValue = scriptMaps.Cast<object>().ToArray();
                 object[] scriptMapsValueNew = new object[scriptMapsValue.Length];
 
                 string replaceTarget = "v2.0.50727";

@@ -212,10 +212,12 @@ namespace PelvoDex.SysConfig
 				// Constructing ServiceController does not touch the service; reading Status throws
 				// when the service is not installed, so the Exists flag is set only after that
 				// read succeeds.
-				ServiceController iisAdminController = new ServiceController("IISADMIN");
-				ServiceControllerStatus iisAdminStatus = iisAdminController.Status;
-				bIISAdminExists = true; 
-				bIIsAdminRunning = (iisAdminStatus == ServiceControllerStatus.Running);
+				using (ServiceController iisAdminController = new ServiceController("IISADMIN"))
+				{
+					ServiceControllerStatus iisAdminStatus = iisAdminController.Status;
+					bIISAdminExists = true; 
+					bIIsAdminRunning = (iisAdminStatus == ServiceControllerStatus.Running);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -224,10 +226,12 @@ namespace PelvoDex.SysConfig
 
 			try
 			{
-				ServiceController w3svcController = new ServiceController("W3SVC");
-				ServiceControllerStatus w3svcStatus = w3svcController.Status;
-				bW3SVCExists = true;
-				bW3SVCRunning = (w3svcStatus == ServiceControllerStatus.Running);
+				using (ServiceController w3svcController = new ServiceController("W3SVC"))
+				{
+					ServiceControllerStatus w3svcStatus = w3svcController.Status;
+					bW3SVCExists = true;
+					bW3SVCRunning = (w3svcStatus == ServiceControllerStatus.Running);
+				}
 			}
 			catch (Exception ex)
 			{

@@ -64,13 +64,13 @@ namespace PelvoDex.SysConfig
                     }
                     else
                     {
-                        uint errorCode = GetLastError();
+                        uint errorCode = (uint)Marshal.GetLastWin32Error();
                         return string.Format("CreateUserProfile: LoadUserProfile returned null. Last error: {0}", errorCode);
                     }
                 }
                 else
                 {
-                    uint errorCode = GetLastError();
+                    uint errorCode = (uint)Marshal.GetLastWin32Error();
                     return string.Format("CreateUserProfile: LogonUser returned null. Last error: {0}", errorCode);
                 }
             }

@@ -102,9 +102,10 @@ namespace PelvoDex.SysConfig
 				}
 			}
 
-			// save the file
+			// save the file: written beside it first, so a failed save leaves the original in place
+			doc.Save(filepath + ".new");
 			System.IO.File.Delete(filepath);
-			doc.Save(filepath);
+			System.IO.File.Move(filepath + ".new", filepath);
 		}
 
 		/// <summary>
@@ -169,9 +170,10 @@ namespace PelvoDex.SysConfig
 				}
 			}
 
-			// save the file
+			// save the file: written beside it first, so a failed save leaves the original in place
+			doc.Save(webCommonFilepath + ".new");
 			File.Delete(webCommonFilepath);
-			doc.Save(webCommonFilepath);
+			File.Move(webCommonFilepath + ".new", webCommonFilepath);
 		}
 
 		/// <summary>

@@ -19,7 +19,7 @@ namespace System.ServiceProcess
         Paused = 7
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         private readonly string serviceName;
 
@@ -39,6 +39,10 @@ namespace System.ServiceProcess
                 }
                 return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), (string)key.GetValue("Status"), true);
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Win32;
 using PelvoDex.SysConfig;
@@ -199,6 +203,62 @@ namespace PelvoDex.Tests
             m.SetStoreValue("W3SVC/1", "AccessSSLFlags", accessSslFlags == null ? new string[0] : new[] { accessSslFlags });
 
             Assert.Equal(urlLogin, new CallWSComplete("IIS://localhost/W3SVC/1", "/JALLELIX/").urlLogin);
+        }
+
+        private class WebClientProbe : PatientWebClient
+        {
+            public bool Accepts(string url, SslPolicyErrors errors)
+            {
+                return ((HttpWebRequest)GetWebRequest(new Uri(url))).ServerCertificateValidationCallback(null, null, null, errors);
+            }
+        }
+
+        [Fact]
+        public void PatientWebClient_ChecksTheCertificateOfANamedHost()
+        {
+            WebClientProbe client = new WebClientProbe();
+
+            Assert.True(client.Accepts("https://localhost:443/JALLELIX/", SslPolicyErrors.RemoteCertificateNameMismatch));
+            Assert.True(client.Accepts("https://intranet:443/JALLELIX/", SslPolicyErrors.None));
+            Assert.False(client.Accepts("https://intranet:443/JALLELIX/", SslPolicyErrors.RemoteCertificateNameMismatch));
+        }
+
+        [Fact]
+        public void AppPoolHelper_OnIis6_MovesScriptMapsToNet40()
+        {
+            Set(@"SOFTWARE\Microsoft\InetStp", "MajorVersion", 6);
+            try
+            {
+                m.SetStoreValue("W3SVC/1/ROOT", "ScriptMaps", @".aspx,C:\Windows\Microsoft.NET\Framework\v2.0.50727\aspnet_isapi.dll,1,GET,HEAD,POST");
+
+                Assert.Null(AppPoolHelper.SetAppPoolToNetV40IfNeeded("IIS://localhost/W3SVC/1", ""));
+
+                Assert.Equal(new[] { @".aspx,C:\Windows\Microsoft.NET\Framework\v4.0.30319\aspnet_isapi.dll,1,GET,HEAD,POST" }, m.Values("W3SVC/1/ROOT", "ScriptMaps"));
+            }
+            finally
+            {
+                Set(@"SOFTWARE\Microsoft\InetStp", "MajorVersion", 10);
+            }
+        }
+
+        [Fact]
+        public void Rollback_KeepsTheBackupOfAnOriginalThatCannotBeMovedBack()
+        {
+            string dir = NewFolder() + "\\";
+            Installer installer = new Installer();
+            DateTime start = (DateTime)typeof(Installer).GetField("startDateTime", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(installer);
+            string backup = Path.Combine(dir, "PendingDelete", start.ToString("yyyyMMddHHmmss"));
+            Directory.CreateDirectory(backup);
+            File.WriteAllText(Path.Combine(backup, "a.txt"), "original a");
+            File.WriteAllText(Path.Combine(backup, "b.txt"), "original b");
+            // a.txt's path is taken, so it cannot be moved back.
+            Directory.CreateDirectory(Path.Combine(dir, "a.txt"));
+
+            typeof(Installer).GetMethod("Rollback", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(installer,
+                new object[] { dir, new List<string> { "a.txt", "b.txt" }, new List<string>(), new List<string>(), new List<string>() });
+
+            Assert.Equal("original b", File.ReadAllText(Path.Combine(dir, "b.txt")));
+            Assert.Equal("original a", File.ReadAllText(Path.Combine(backup, "a.txt")));
         }
 
         private static string NewFolder()
