@@ -143,7 +143,7 @@ namespace PelvoDex
         {
             string displayVersion = string.Format("{0}.{1}.{2}", this.major, AddLeadingZeros(this.minor, 2), AddLeadingZeros(this.build, 4));
 
-            int updBuildNum = int.Parse(AddLeadingZeros(this.build, 4).Substring(0, 2));
+            int updBuildNum = (build - (build % 100)) / 100;
             string displayName = string.Format("JALLELIX (build {0}.{1}.{2}.{3})", major1, major2, minor, updBuildNum);
 
             using (RegistryKey regS = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\E136A2EFAD04A6B4AB3D473E0DD174E1\\InstallProperties"))
@@ -165,12 +165,12 @@ namespace PelvoDex
             
             // We want to ensure that what comes back in "Add/Remove Programs" has the build number
             // as it would in formalFE release (VersionAssemblerJALLELIX.cs) -- so we use the minor version 
-            // (though it gets lost) followed by the first two digits of the build version
+            // (though it gets lost) followed by the build version without its last two digits, as Print shows it
             //
             // Normally this would be done by building VersionAssemblerJALLELIX.cs -- however, supporting the 
             // hotfix installer application means we can't include any external project references. Therefore, 
             // this code is us working it out manually here
-            int updBuildNum = int.Parse(AddLeadingZeros(this.build, 4).Substring(0, 2));
+            int updBuildNum = (build - (build % 100)) / 100;
             string displayName = string.Format("JALLELIX (build {0}.{1}.{2}.{3})", major1, major2, minor, updBuildNum);
 
             jallelixVersion.regInstallProperties.SetValue("DisplayVersion", displayVersion);

@@ -57,6 +57,7 @@ namespace PelvoDex.Tests
             Assert.Equal(new[] { Environment.MachineName, user, password }, new[] { credentials["ImpersonateDomainName"], credentials["ImpersonateUserName"], credentials["ImpersonatePassword"] });
 
             Assert.Equal("14.07.30102", m.RegistryValue(Machine.InstallProperties, "DisplayVersion"));
+            Assert.Equal("JALLELIX (build 1.4.7.301)", m.RegistryValue(Machine.InstallProperties, "DisplayName"));
             Assert.Equal(m.Dir + "\\", m.RegistryValue(Machine.InstallProperties, "ProductDirectory"));
             Assert.True(File.Exists(m.In("installConfig.xml")));
         }
@@ -144,7 +145,7 @@ namespace PelvoDex.Tests
             Assert.False(File.Exists(m.In("sub/stale.aspx")) || File.Exists(m.In("scripts/old.js")) || File.Exists(m.In("bin/Old.dll")) || Directory.Exists(m.In("OldReports")));
             Assert.True(File.Exists(m.In("UserData/keep.js")) && File.Exists(m.In("PendingDelete/manual/keep.css")));
             Assert.Equal(new[] { "manual" }, Directory.GetDirectories(m.In("PendingDelete")).Select(Path.GetFileName));
-            Assert.Equal("14.07.30102", m.RegistryValue(Machine.InstallProperties, "DisplayVersion"));
+            Assert.Equal("JALLELIX (build 1.4.7.301)", m.RegistryValue(Machine.InstallProperties, "DisplayName"));
             Assert.Equal("eXantBI14Pool", m.Value("W3SVC/1/ROOT/Reports", "AppPoolId"));
             Assert.Equal("True", m.Value("W3SVC/1/ROOT/Reports", "preloadEnabled"));
         }
