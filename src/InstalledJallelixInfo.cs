@@ -143,8 +143,7 @@ namespace PelvoDex
         {
             string displayVersion = string.Format("{0}.{1}.{2}", this.major, AddLeadingZeros(this.minor, 2), AddLeadingZeros(this.build, 4));
 
-            int updBuildNum = (build - (build % 100)) / 100;
-            string displayName = string.Format("JALLELIX (build {0}.{1}.{2}.{3})", major1, major2, minor, updBuildNum);
+            string displayName = string.Format("JALLELIX (build {0})", Print());
 
             using (RegistryKey regS = Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\E136A2EFAD04A6B4AB3D473E0DD174E1\\InstallProperties"))
             {
@@ -170,8 +169,7 @@ namespace PelvoDex
             // Normally this would be done by building VersionAssemblerJALLELIX.cs -- however, supporting the 
             // hotfix installer application means we can't include any external project references. Therefore, 
             // this code is us working it out manually here
-            int updBuildNum = (build - (build % 100)) / 100;
-            string displayName = string.Format("JALLELIX (build {0}.{1}.{2}.{3})", major1, major2, minor, updBuildNum);
+            string displayName = string.Format("JALLELIX (build {0})", Print());
 
             jallelixVersion.regInstallProperties.SetValue("DisplayVersion", displayVersion);
             jallelixVersion.regInstallProperties.SetValue("DisplayName", displayName);
