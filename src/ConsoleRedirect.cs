@@ -54,7 +54,7 @@ namespace PelvoDex
             SetPath(pathLogFile);
         }
 
-        public void SetSkipWritignToFile()
+        public void SetSkipWritingToFile()
         {
             skipWritingToFile = true;
         }

@@ -187,12 +187,12 @@ namespace PelvoDex
 
         private string AddLeadingZeros(int value, int numOfDigits)
         {
-            string resutl = value.ToString();
-            while (resutl.Length < numOfDigits)
+            string result = value.ToString();
+            while (result.Length < numOfDigits)
             {
-                resutl = "0" + resutl;
+                result = "0" + result;
             }
-            return resutl;
+            return result;
         }
     }
 

@@ -269,7 +269,7 @@ namespace PelvoDex
 
         private bool Uninstall(string jallelixFolderPath, JallelixVersion jallelixVersion)
         {
-            Program.consoleRedirect.SetSkipWritignToFile();
+            Program.consoleRedirect.SetSkipWritingToFile();
 
             InstallerVersion installerVersion = new InstallerVersion(GetInstallerVersion());
 

@@ -89,7 +89,7 @@ namespace PelvoDex.SysConfig
 			List<string> list = new List<string>();
 
 			bool bIISAdminExists = false;
-			bool bIIsAdminRunning = false;
+			bool bIISAdminRunning = false;
 			bool bW3SVCExists = false;
 			bool bW3SVCRunning = false;
 
@@ -216,7 +216,7 @@ namespace PelvoDex.SysConfig
 				{
 					ServiceControllerStatus iisAdminStatus = iisAdminController.Status;
 					bIISAdminExists = true; 
-					bIIsAdminRunning = (iisAdminStatus == ServiceControllerStatus.Running);
+					bIISAdminRunning = (iisAdminStatus == ServiceControllerStatus.Running);
 				}
 			}
 			catch (Exception ex)
@@ -254,7 +254,7 @@ namespace PelvoDex.SysConfig
 
 			if (bIISAdminExists)
 			{
-				if (!bIIsAdminRunning)
+				if (!bIISAdminRunning)
 				{
 					list.Add("The Internet Information Services (IIS Admin) service is not running.");
 				}

@@ -54,7 +54,7 @@ namespace PelvoDex.SysConfig
             UndoImpersonation();
         }
 
-        private bool IsAlreadyImpersonized(string userName, string domain)
+        private bool IsAlreadyImpersonated(string userName, string domain)
         {
             string currentUserName = WindowsIdentity.GetCurrent().Name.Split(new char[] { '\\' })[1].ToLower();
             string providedUserName = userName.ToLower();

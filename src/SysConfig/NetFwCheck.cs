@@ -72,36 +72,36 @@ namespace PelvoDex.SysConfig
 				object installedVerValue = GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\NET Framework Setup\NDP\v4\Full", "Release");
 				if (installedVerValue != null)
 				{
-					int areleaseNumber = (int)installedVerValue;
+					int releaseNumber = (int)installedVerValue;
 
 					// Release numbers below 394254 fall through to null. The upper bounds pick the
 					// family: 461808 is above 461310 but not above 461814, giving "v4.7.2".
-					if (areleaseNumber >= 394254)
+					if (releaseNumber >= 394254)
 					{
-						if (areleaseNumber <= 394271)
+						if (releaseNumber <= 394271)
 						{
 							// https://support.microsoft.com/en-us/topic/microsoft-net-framework-4-6-1-update-for-windows-10-for-x64-based-systems-kb3102467-34dd596e-ec90-da20-b044-b6ca1f9c46c4
 							// The .NET Framework version 4.6.1 is preinstalled on all computers running Windows 10 non-Mobile builds (Not Windows 10 Mobile). 
 							// So it should be ok to return v4.6.1 here.
 							return "v4.6.1";
 						}
-						else if (areleaseNumber <= 394806)
+						else if (releaseNumber <= 394806)
 						{
 							return "v4.6.2";
 						}
-						else if (areleaseNumber <= 460805)
+						else if (releaseNumber <= 460805)
 						{
 							return "v4.7";
 						}
-						else if (areleaseNumber <= 461310)
+						else if (releaseNumber <= 461310)
 						{
 							return "v4.7.1";
 						}
-						else if (areleaseNumber <= 461814)
+						else if (releaseNumber <= 461814)
 						{
 							return "v4.7.2";
 						}
-						else if (areleaseNumber <= 528049)
+						else if (releaseNumber <= 528049)
 						{
 							return "v4.8";
 						}
