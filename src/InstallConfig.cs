@@ -143,8 +143,8 @@ namespace PelvoDex
             string machineName = Environment.MachineName;
 
             string defUserName, defUserPassword;
-            bool isInstallingOnWindows7;
-            Installer.GetDefWinUserDetails(out isInstallingOnWindows7, out defUserName, out defUserPassword);
+            bool isLocalUser;
+            Installer.GetDefWinUserDetails(out isLocalUser, out defUserName, out defUserPassword);
 
             bool isMachineUser = ((string.IsNullOrEmpty(domainOrCompName) || domainOrCompName == machineName) 
                 && username == defUserName && password == defUserPassword);

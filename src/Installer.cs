@@ -198,10 +198,10 @@ namespace PelvoDex
                         PelvoDex.SysConfig.WebConfigHelper.ResetWebConfig(Program.installConfig.dirPath);
                         PelvoDex.SysConfig.AppPoolHelper.MakeSureAspNetV40IsapiIsAllowedInIIS();
                         PelvoDex.SysConfig.AppPoolHelper.SetAppPoolToNetV40IfNeeded(webSiteInfo.metabasePath, Program.installConfig.vDirName);
-                        var IISVersion_ = PelvoDex.SysConfig.AppPoolHelper.GetIISVersion();
+                        var iisVersion = PelvoDex.SysConfig.AppPoolHelper.GetIISVersion();
                         // Application initialization is only configured when the IIS major version
                         // is known and is at least 8.
-                        if (IISVersion_ != null && IISVersion_ >= 8) // IIS 8.0 or above (Windows 8 or Server 2012 or above)
+                        if (iisVersion != null && iisVersion >= 8) // IIS 8.0 or above (Windows 8 or Server 2012 or above)
                             PelvoDex.SysConfig.AppPoolHelper.EnableAppInitialization(Program.installConfig.siteName, Program.installConfig.vDirName);
                         PelvoDex.SysConfig.AppPoolHelper.StartAppPool();
                     }

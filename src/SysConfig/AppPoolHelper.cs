@@ -206,7 +206,7 @@ namespace PelvoDex.SysConfig
                     return; //can't configure schedule
 
                 Console.WriteLine(string.Format("Configuring IIS Application Pool '{0}' nightly recycle (02:00) ... ", appPoolName));
-                var midnight = new TimeSpan(2, 0, 0);
+                var recycleTime = new TimeSpan(2, 0, 0);
 
                 using (var serverManager = new ServerManager())
                 {
@@ -217,7 +217,7 @@ namespace PelvoDex.SysConfig
                     appPool.Recycling.PeriodicRestart.Time = TimeSpan.Zero;
                     appPool.Recycling.PeriodicRestart.Schedule.Clear();
 
-                    appPool.Recycling.PeriodicRestart.Schedule.Add(midnight);
+                    appPool.Recycling.PeriodicRestart.Schedule.Add(recycleTime);
 
                     serverManager.CommitChanges();
 
@@ -527,12 +527,12 @@ namespace PelvoDex.SysConfig
                 //virtual directories                
                 using (var de = new DirectoryEntry(directoryEntryPath))
                 {
-                    foreach (DirectoryEntry x in de.Children)
+                    foreach (DirectoryEntry vDirEntry in de.Children)
                     {
-                        if ((x.SchemaClassName ?? "") == "IIsWebVirtualDir")
+                        if ((vDirEntry.SchemaClassName ?? "") == "IIsWebVirtualDir")
                         {
-                            Console.WriteLine(string.Format("Virtual Directory: {0}", x.Name));
-                            if (SetSiteToNetV40IfNeeded_iis6(x))
+                            Console.WriteLine(string.Format("Virtual Directory: {0}", vDirEntry.Name));
+                            if (SetSiteToNetV40IfNeeded_iis6(vDirEntry))
                                 somethingChanged = true;
                         }
                     }
@@ -651,13 +651,12 @@ namespace PelvoDex.SysConfig
 
                 if (prop != null && prop.Count > 0)
                 {
-                    var it = prop[0];
-                    var oStr = (it ?? "").ToString();
-                    var v = "v4.0";
-                    if (oStr != v)
+                    var currentVersion = (prop[0] ?? "").ToString();
+                    var targetVersion = "v4.0";
+                    if (currentVersion != targetVersion)
                     {
-                        Console.WriteLine(string.Format("Changing NET Framework version from {0} to {1}.", oStr, v));
-                        appPool.Properties["ManagedRuntimeVersion"][0] = v;
+                        Console.WriteLine(string.Format("Changing NET Framework version from {0} to {1}.", currentVersion, targetVersion));
+                        appPool.Properties["ManagedRuntimeVersion"][0] = targetVersion;
                         appPool.CommitChanges();
                     }
                 }
@@ -889,13 +888,13 @@ namespace PelvoDex.SysConfig
         public static int? GetIISVersion()
         {
             const string REGISTRY_INETSTP_KEY = @"Software\Microsoft\InetStp";
-            object iis = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MajorVersion");
+            object iisMajor = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MajorVersion");
             object iisMinor = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MinorVersion");
 
-            if (iis == null || iisMinor == null)
+            if (iisMajor == null || iisMinor == null)
                 return null;
 
-            return (int)iis;
+            return (int)iisMajor;
         }
 
         /// <summary>
@@ -904,11 +903,11 @@ namespace PelvoDex.SysConfig
         /// </summary>
         public static object GetRegistryValue(RegistryHive hive, string key, string valueName)
         {
-            using (RegistryKey localMachineX64View = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
             {
-                if (localMachineX64View != null)
+                if (baseKey != null)
                 {
-                    using (RegistryKey rk = localMachineX64View.OpenSubKey(key, RegistryKeyPermissionCheck.ReadSubTree))
+                    using (RegistryKey rk = baseKey.OpenSubKey(key, RegistryKeyPermissionCheck.ReadSubTree))
                     {
                         if (rk != null)
                         {

@@ -19,11 +19,11 @@ namespace PelvoDex.SysConfig
                 {
                     if (key != null)
                     {
-                        using (RegistryKey nsGroup = key.OpenSubKey("SOFTWARE\\Microsoft\\ASP.NET", RegistryKeyPermissionCheck.ReadSubTree))
+                        using (RegistryKey aspNetKey = key.OpenSubKey("SOFTWARE\\Microsoft\\ASP.NET", RegistryKeyPermissionCheck.ReadSubTree))
                         {
                             // A missing key or missing RootVer value leaves aspNetRootVer null,
                             // which leads to the aspnet_regiis instruction.
-                            object val = nsGroup != null ? nsGroup.GetValue("RootVer") : null;
+                            object val = aspNetKey != null ? aspNetKey.GetValue("RootVer") : null;
                             if (val != null)
                             {
                                 aspNetRootVer = val.ToString();

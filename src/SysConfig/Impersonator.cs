@@ -67,10 +67,10 @@ namespace PelvoDex.SysConfig
             if (password == null)
                 password = String.Empty;
 
-            int token = useUNC ? LOGON32_LOGON_NEW_CREDENTIALS : LOGON32_LOGON_INTERACTIVE;
+            int logonType = useUNC ? LOGON32_LOGON_NEW_CREDENTIALS : LOGON32_LOGON_INTERACTIVE;
             WindowsIdentity tempWindowsIdentity = null;
-            IntPtr token1 = IntPtr.Zero;
-            IntPtr intPtr = IntPtr.Zero;
+            IntPtr token = IntPtr.Zero;
+            IntPtr duplicatedToken = IntPtr.Zero;
             // Interactive logon first drops any impersonation the thread already has. UNC mode
             // skips this and keeps it.
             bool revertIsNeeded = !useUNC;
@@ -78,15 +78,15 @@ namespace PelvoDex.SysConfig
             try
             {
                 // True means continue: either no revert was needed or RevertToSelf succeeded.
-                bool mustRevert = (!revertIsNeeded || RevertToSelf());
+                bool canContinue = (!revertIsNeeded || RevertToSelf());
 
-                if (mustRevert)
+                if (canContinue)
                 {
-                    if (LogonUser(userName, domain, password, token, LOGON32_PROVIDER_DEFAULT, ref token1) != 0)
+                    if (LogonUser(userName, domain, password, logonType, LOGON32_PROVIDER_DEFAULT, ref token) != 0)
                     {
-                        if (DuplicateToken(token1, 2, ref intPtr) != 0)
+                        if (DuplicateToken(token, 2, ref duplicatedToken) != 0)
                         {
-                            tempWindowsIdentity = new WindowsIdentity(intPtr);
+                            tempWindowsIdentity = new WindowsIdentity(duplicatedToken);
                             // The impersonation stays active after this returns and ends only when
                             // Dispose calls Undo.
                             impersonationContext = tempWindowsIdentity.Impersonate();
@@ -105,10 +105,10 @@ namespace PelvoDex.SysConfig
             {
                 // Runs on success and on every throw, so both raw token handles are closed on all
                 // paths.
-                if (token1 != IntPtr.Zero)
-                    CloseHandle(token1);
-                if (intPtr != IntPtr.Zero)
-                    CloseHandle(intPtr);
+                if (token != IntPtr.Zero)
+                    CloseHandle(token);
+                if (duplicatedToken != IntPtr.Zero)
+                    CloseHandle(duplicatedToken);
             }
         }
 

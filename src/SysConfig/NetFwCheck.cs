@@ -134,10 +134,10 @@ namespace PelvoDex.SysConfig
 						{
 							// The raw boxed value is returned, so callers must know its registry
 							// type before casting.
-							object valueCollection = subKey.GetValue(valueName, null);
-							if (valueCollection != null)
+							object value = subKey.GetValue(valueName, null);
+							if (value != null)
 							{
-								return valueCollection;
+								return value;
 							}
 						}
 					}
