@@ -10,6 +10,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
 using System.Text;
+using PelvoDex.SysConfig;
 
 namespace PelvoDex
 {
@@ -62,7 +63,7 @@ namespace PelvoDex
         private string GetInstallerVersion()
         {   
             // Get Assembly (dll) Version from Assembly Info
-            return FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetCallingAssembly().Location).FileVersion;
+            return FileVersionInfo.GetVersionInfo(Assembly.GetCallingAssembly().Location).FileVersion;
         }
         
         public bool FreshInstall(InstallConfig installConfig)
@@ -184,7 +185,7 @@ namespace PelvoDex
                             iwuserIsLocalUser =  (environmentMachineName.ToLower() == iwDomainName.ToLower());
                         }
 
-                        PelvoDex.SysConfig.SysConfigManager sysConfigManager = new PelvoDex.SysConfig.SysConfigManager(
+                        SysConfigManager sysConfigManager = new SysConfigManager(
                             Program.installConfig.dirPath,
                             webSiteInfo.metabasePath, 
                             Program.installConfig.vDirName,
@@ -195,15 +196,15 @@ namespace PelvoDex
                             Program.jallelixExists
                             );
                         sysConfigManager.Work();
-                        PelvoDex.SysConfig.WebConfigHelper.ResetWebConfig(Program.installConfig.dirPath);
-                        PelvoDex.SysConfig.AppPoolHelper.MakeSureAspNetV40IsapiIsAllowedInIIS();
-                        PelvoDex.SysConfig.AppPoolHelper.SetAppPoolToNetV40IfNeeded(webSiteInfo.metabasePath, Program.installConfig.vDirName);
-                        var iisVersion = PelvoDex.SysConfig.AppPoolHelper.GetIISVersion();
+                        WebConfigHelper.ResetWebConfig(Program.installConfig.dirPath);
+                        AppPoolHelper.MakeSureAspNetV40IsapiIsAllowedInIIS();
+                        AppPoolHelper.SetAppPoolToNetV40IfNeeded(webSiteInfo.metabasePath, Program.installConfig.vDirName);
+                        var iisVersion = AppPoolHelper.GetIISVersion();
                         // Application initialization is only configured when the IIS major version
                         // is known and is at least 8.
                         if (iisVersion != null && iisVersion >= 8) // IIS 8.0 or above (Windows 8 or Server 2012 or above)
-                            PelvoDex.SysConfig.AppPoolHelper.EnableAppInitialization(Program.installConfig.siteName, Program.installConfig.vDirName);
-                        PelvoDex.SysConfig.AppPoolHelper.StartAppPool();
+                            AppPoolHelper.EnableAppInitialization(Program.installConfig.siteName, Program.installConfig.vDirName);
+                        AppPoolHelper.StartAppPool();
                     }
                     catch (Exception ex)
                     {
@@ -258,7 +259,7 @@ namespace PelvoDex
 
                     if (webSiteInfo != null)
                     {
-                        PelvoDex.CallWSComplete callWSComplete = new PelvoDex.CallWSComplete(webSiteInfo.metabasePath, Program.installConfig.vDirName);
+                        CallWSComplete callWSComplete = new CallWSComplete(webSiteInfo.metabasePath, Program.installConfig.vDirName);
                         callWSComplete.Call();
                     }
                 }

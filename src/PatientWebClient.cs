@@ -3,6 +3,7 @@ using System.Text;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
+using System.DirectoryServices;
 
 namespace PelvoDex
 {
@@ -22,7 +23,7 @@ namespace PelvoDex
             while (targetVDir.EndsWith("/") || targetVDir.EndsWith("\\") || targetVDir.EndsWith("\""))
                 targetVDir = targetVDir.Substring(0, targetVDir.Length - 1);
 
-            System.DirectoryServices.DirectoryEntry element = new System.DirectoryServices.DirectoryEntry(metabasePath);
+            DirectoryEntry element = new DirectoryEntry(metabasePath);
 
             var BindingsColl = element.Properties["ServerBindings"];
             var SecureBindingsColl = element.Properties["SecureBindings"];
@@ -76,10 +77,10 @@ namespace PelvoDex
                     Console.WriteLine(string.Format("full URL: {0}", urlLogin));
                 }
                 else
-                    Console.WriteLine(string.Format("url = null"));
+                    Console.WriteLine("url = null");
             }
             else
-                Console.WriteLine(string.Format("foundAddress = false"));
+                Console.WriteLine("foundAddress = false");
         }
 
         public void Call()
@@ -117,7 +118,7 @@ namespace PelvoDex
                     }
                     else
                     {
-                        Console.WriteLine(string.Format("[{0}] Retrying in {1} seconds...", DateTime.Now.ToLongTimeString(), (5)));
+                        Console.WriteLine(string.Format("[{0}] Retrying in {1} seconds...", DateTime.Now.ToLongTimeString(), 5));
                         System.Threading.Thread.Sleep(5 * 1000);
                     }
                 }
@@ -169,7 +170,7 @@ namespace PelvoDex
             return null;
         }
 
-        private bool GetLocalUrlParts(System.DirectoryServices.PropertyValueCollection collection, out int port, out string domain)
+        private bool GetLocalUrlParts(PropertyValueCollection collection, out int port, out string domain)
         {
             port = -1;
             domain = null;

@@ -56,7 +56,7 @@ namespace PelvoDex.SysConfig
                 }
 
                 if (string.IsNullOrEmpty(appPoolName))
-                    appPoolName = AppPoolHelper.GetAppPoolName_new();
+                    appPoolName = GetAppPoolName_new();
 
                 // An existing pool is reused and its defaults reapplied, so this is safe on
                 // updates. Null means success or nothing done.
@@ -267,15 +267,13 @@ namespace PelvoDex.SysConfig
                         Console.WriteLine(string.Format("Configuring IIS (version {0}) application pool {1} to use identity of user {2} ... ", 
                             version.Value, appPoolName, appPoolIdentityName));
 
-                        string appPoolIdentityPassword = password;
-
                         //set 'runs as identity'
                         DirectoryEntry appPools = new DirectoryEntry(metabasePath);
                         DirectoryEntry appPool = appPools.Children.Find(appPoolName, "IIsApplicationPool");
 
                         appPool.InvokeSet("AppPoolIdentityType", new object[] { 3 }); //SpecificUser
                         appPool.InvokeSet("WAMUserName", new object[] { appPoolIdentityName });
-                        appPool.InvokeSet("WAMUserPass", new object[] { appPoolIdentityPassword });
+                        appPool.InvokeSet("WAMUserPass", new object[] { password });
                         appPool.Invoke("SetInfo");
                         appPool.CommitChanges();
                         
@@ -429,9 +427,9 @@ namespace PelvoDex.SysConfig
 
                     //IIS 7/8 (win 7/8) has Script Maps as ISAPI and CGI Restrictions, even for virtual directories
                     if (version == 6) //IIS 6 for both pools and virtual directories
-                        AppPoolHelper.MakeSureAspNetV40IsapiIsAllowedInIIS_iis6();
+                        MakeSureAspNetV40IsapiIsAllowedInIIS_iis6();
                     else if (version.Value >= 7) //IIS 7+ for both pools and virtual directories
-                        AppPoolHelper.MakeSureAspNetV40IsapiIsAllowedInIIS_iis7orNewer();
+                        MakeSureAspNetV40IsapiIsAllowedInIIS_iis7orNewer();
 
 
                     return null;
@@ -637,11 +635,11 @@ namespace PelvoDex.SysConfig
 
             DirectoryEntry appPools = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
 
-            string appPoolName = AppPoolHelper.GetAppPoolName_new();
+            string appPoolName = GetAppPoolName_new();
             var appPool = GetAppPool(appPools, appPoolName);
             if (appPool == null)
             {
-                appPoolName = AppPoolHelper.GetAppPoolName_old();
+                appPoolName = GetAppPoolName_old();
                 appPool = GetAppPool(appPools, appPoolName);
             }            
 
@@ -681,11 +679,11 @@ namespace PelvoDex.SysConfig
 
                     //IIS 7/8 (win 7/8) has Script Maps as ISAPI and CGI Restrictions, even for virtual directories
                     if (version == 6) //IIS 6 for both pools and virtual directories
-                        AppPoolHelper.SetSiteToNetV40IfNeeded_iis6_allVDirs(siteAddress, vDir);
+                        SetSiteToNetV40IfNeeded_iis6_allVDirs(siteAddress, vDir);
                     else if (version.Value >= 7) //IIS 7+ for both pools and virtual directories
                     {
-                        AppPoolHelper.SetSiteToNetV40IfNeeded_iis7OrNewer_ClearScriptMaps(siteAddress, vDir);
-                        AppPoolHelper.SetAppPoolToNetV40IfNeeded_iis7orNewer();
+                        SetSiteToNetV40IfNeeded_iis7OrNewer_ClearScriptMaps(siteAddress, vDir);
+                        SetAppPoolToNetV40IfNeeded_iis7orNewer();
                     }
 
                     return null;
@@ -720,11 +718,11 @@ namespace PelvoDex.SysConfig
                 using (var serverManager = new ServerManager())
                 {
                     //Enable 'Start Mode'
-                    string appPoolName = AppPoolHelper.GetAppPoolName_new();
+                    string appPoolName = GetAppPoolName_new();
                     var appPool = serverManager.ApplicationPools.Where(p => p.Name == appPoolName).SingleOrDefault();
                     if (appPool == null)
                     {
-                        appPoolName = AppPoolHelper.GetAppPoolName_old();
+                        appPoolName = GetAppPoolName_old();
                         appPool = serverManager.ApplicationPools.Where(p => p.Name == appPoolName).SingleOrDefault();
                     }
 
@@ -783,11 +781,11 @@ namespace PelvoDex.SysConfig
 
                         DirectoryEntry appPools = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
 
-                        string appPoolName = AppPoolHelper.GetAppPoolName_new();
+                        string appPoolName = GetAppPoolName_new();
                         var appPool = GetAppPool(appPools, appPoolName);
                         if (appPool == null)
                         {
-                            appPoolName = AppPoolHelper.GetAppPoolName_old();
+                            appPoolName = GetAppPoolName_old();
                             appPool = GetAppPool(appPools, appPoolName);
                         }                        
 
@@ -835,11 +833,11 @@ namespace PelvoDex.SysConfig
 
                         DirectoryEntry appPools = new DirectoryEntry("IIS://localhost/W3SVC/AppPools");
 
-                        string appPoolName = AppPoolHelper.GetAppPoolName_new();
+                        string appPoolName = GetAppPoolName_new();
                         var appPool = GetAppPool(appPools, appPoolName);
                         if (appPool == null)
                         {
-                            appPoolName = AppPoolHelper.GetAppPoolName_old();
+                            appPoolName = GetAppPoolName_old();
                             appPool = GetAppPool(appPools, appPoolName);
                         }
 
@@ -888,8 +886,8 @@ namespace PelvoDex.SysConfig
         public static int? GetIISVersion()
         {
             const string REGISTRY_INETSTP_KEY = @"Software\Microsoft\InetStp";
-            object iisMajor = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MajorVersion");
-            object iisMinor = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MinorVersion");
+            object iisMajor = GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MajorVersion");
+            object iisMinor = GetRegistryValue(RegistryHive.LocalMachine, REGISTRY_INETSTP_KEY, "MinorVersion");
 
             if (iisMajor == null || iisMinor == null)
                 return null;

@@ -85,7 +85,7 @@ namespace PelvoDex.SysConfig
 			{
 				// A missing windir variable makes Replace throw, and the outer catch turns that
 				// into the returned message.
-				string winDir = System.Environment.GetEnvironmentVariable("windir");
+				string winDir = Environment.GetEnvironmentVariable("windir");
 				winDir = winDir.Replace("/", "\\");
 				if (!winDir.EndsWith("\\"))
 				{
@@ -141,7 +141,7 @@ namespace PelvoDex.SysConfig
 						IntPtr oldValue = IntPtr.Zero;
 						// On 32-bit Windows the call returns false; where kernel32 lacks the
 						// export, binding throws and the catch below reports a 32-bit OS.
-						if (ExcelHelper.Wow64DisableWow64FsRedirection(ref oldValue))
+						if (Wow64DisableWow64FsRedirection(ref oldValue))
 						{
 							Console.WriteLine("[WoW64 redirection disabled]");
 
@@ -195,7 +195,7 @@ namespace PelvoDex.SysConfig
 		{
 			try
 			{
-				string winDir = System.Environment.GetEnvironmentVariable("windir");
+				string winDir = Environment.GetEnvironmentVariable("windir");
 				winDir = winDir.Replace("/", "\\");
 				if (!winDir.EndsWith("\\"))
 				{

@@ -189,7 +189,7 @@ namespace PelvoDex.SysConfig
 						object appInitValue = AppPoolHelper.GetRegistryValue(RegistryHive.LocalMachine, @"Software\Microsoft\InetStp\Components", "AppWarmUp");
 						if(appInitValue!=null)
 						{
-							bool appInitExists = ((Int32)appInitValue==1) ? true : false;
+							bool appInitExists = (Int32)appInitValue == 1;
 						}
 					}
 				}

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
@@ -93,13 +94,13 @@ namespace PelvoDex.SysConfig
                             return;
                         }
                         else
-                            throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                            throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
                     else
-                        throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                        throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
                 else
-                    throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
             }
             finally
             {

@@ -35,9 +35,6 @@ namespace PelvoDex.SysConfig
         [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool UnloadUserProfile(IntPtr hToken, IntPtr hProfile);
 
-        [DllImport("kernel32.dll")]
-        private static extern uint GetLastError();
-
         /// <summary>
         /// Returns null on success, otherwise an error text; exceptions are returned as text, not
         /// thrown.

@@ -104,8 +104,8 @@ namespace PelvoDex.SysConfig
 
 			// save the file: written beside it first, so a failed save leaves the original in place
 			doc.Save(filepath + ".new");
-			System.IO.File.Delete(filepath);
-			System.IO.File.Move(filepath + ".new", filepath);
+			File.Delete(filepath);
+			File.Move(filepath + ".new", filepath);
 		}
 
 		/// <summary>
