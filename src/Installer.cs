@@ -397,7 +397,7 @@ namespace PelvoDex
         {
             try
             {
-                DirectoryInfo pendingDeleteFolder = new DirectoryInfo(installPath + "PendingDelete\\");
+                DirectoryInfo pendingDeleteFolder = new DirectoryInfo(installPath + pendingDeleteDirName + "\\");
 
                 if (pendingDeleteFolder.Exists)
                 {
@@ -424,7 +424,7 @@ namespace PelvoDex
         {
             try
             {
-                DirectoryInfo subDir = new DirectoryInfo(installPath + "PendingDelete\\" + DateTimeToFolderName(timestamp));
+                DirectoryInfo subDir = new DirectoryInfo(installPath + pendingDeleteDirName + "\\" + DateTimeToFolderName(timestamp));
 
                 if (subDir.Exists)
                 {
@@ -1015,7 +1015,7 @@ namespace PelvoDex
 
         private void MoveFilesOfCertainExtToPendingDelete(string installPath, bool throwOnError = true)
         {
-            string absPendingDeleteFolder = installPath + "PendingDelete\\";
+            string absPendingDeleteFolder = installPath + pendingDeleteDirName + "\\";
             string absUserDataFolderStart = installPath + "UserData";
             string[] extArr = { ".ashx", ".aspx", ".ascx", ".js", ".css" };
 
