@@ -85,7 +85,7 @@ namespace PelvoDex
         }
 
         // Installing via MSI creates an InstallConfig.xml file, however it is incomplete -- the file
-        // needs the ApplicationPool user... but I didn't have time to figure out how to theft that information 
+        // needs the ApplicationPool user... but I didn't have time to figure out how to get that information 
         // from the MSI installation routine.
         //
         // Instead, we will read that info in from the webinstance or webcommon.config file..
